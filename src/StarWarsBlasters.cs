@@ -642,10 +642,10 @@ public class StarWarsBlasters : Script
     private static string WeaponKey(uint hash)
     {
         string n = ((WeaponHash)(int)hash).ToString();
-        ulong num;
+        long num;
         // For a hash with no WeaponHash name, Enum.ToString returns the number as digits, e.g.
         // "-1234567". That parses as a number, so the hex form is used as the key instead.
-        return ulong.TryParse(n, NumberStyles.Integer, CultureInfo.InvariantCulture, out num)
+        return long.TryParse(n, NumberStyles.Integer, CultureInfo.InvariantCulture, out num)
             ? "0x" + hash.ToString("X8") : n;
     }
 

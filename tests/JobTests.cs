@@ -198,4 +198,16 @@ public class JobTests
             "VEHICLE\tBUFFALO\tclass=Sedans\tgroup=VehicleGun"
         }, File.ReadAllLines(Session.LogPath));
     }
+
+    [Fact]
+    public void WeaponTheGameListLacksIsKeyedByItsHexHashEvenWithTheTopBitSet()
+    {
+        Session s = new Session("");
+        World.WeaponGroups[unchecked((int)0x9ABCDEF0)] = (int)WeaponGroup.Pistol;
+        s.Player.Weapon = unchecked((int)0x9ABCDEF0);
+        s.Script.RaiseKeyDown(Keys.O);
+
+        Assert.Equal("~y~[Weapon.0x9ABCDEF0]~s~  or ~y~[Weapon.0x9ABCDEF0]~s~  group ~b~Pistol~s~", World.Drawn[0].Name);
+        Assert.Equal(new[] { "WEAPON\t0x9ABCDEF0\t0x9ABCDEF0\tgroup=Pistol" }, File.ReadAllLines(Session.LogPath));
+    }
 }
