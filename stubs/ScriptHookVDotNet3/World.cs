@@ -35,14 +35,14 @@ namespace GTA
     public class EntityBone
     {
         private readonly Entity _owner;
-        public Vector3 Offset;
+        private readonly Vector3 _offset;
 
         public EntityBone(Entity owner, Vector3 offset)
         {
-            _owner = owner; Offset = offset;
+            _owner = owner; _offset = offset;
         }
 
-        public Vector3 Position { get { return _owner.Position + Offset; } }
+        public Vector3 Position { get { return _owner.Position + _offset; } }
     }
 
     // Anything with a handle: a ped, a vehicle, a weapon held in a hand.
@@ -92,7 +92,7 @@ namespace GTA
     {
         public readonly Model Model;
         public readonly string DisplayName;
-        public VehicleClass ClassType;
+        public readonly VehicleClass ClassType;
 
         public Vehicle(string displayName, VehicleClass classType, Vector3 position) : base(position)
         {
@@ -157,7 +157,7 @@ namespace GTA
         /// <summary>The game's weapon data: weapon hash to its group.</summary>
         public static readonly Dictionary<int, int> WeaponGroups = new Dictionary<int, int>();
         /// <summary>Particle assets requested so far; a request loads its asset at once.</summary>
-        public static readonly HashSet<string> LoadedAssets = new HashSet<string>();
+        internal static readonly HashSet<string> LoadedAssets = new HashSet<string>();
 
         private static readonly Dictionary<WeaponHash, WeaponGroup> Stock = new Dictionary<WeaponHash, WeaponGroup>
         {
