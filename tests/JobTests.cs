@@ -138,7 +138,6 @@ public class JobTests
     [Fact]
     public void ToggleKeyClearsAndReloads()
     {
-        string ini = Path.Combine(Session.Dir, "StarWarsBlasters.ini");
         Session s = new Session("[General]\nToggleKey=T\n");
         Session.Fire(s.Player, new Vector3(0f, 40f, 1f));
         s.Run(1);
@@ -148,7 +147,7 @@ public class JobTests
         Session.Fire(s.Player, new Vector3(0f, 40f, 1f));
         Assert.Empty(s.Run(10));
 
-        File.WriteAllText(ini, "[General]\nToggleKey=T\n[Group.Pistol]\nR=0\nG=0\nB=255\n");
+        File.WriteAllText(Session.IniPath, "[General]\nToggleKey=T\n[Group.Pistol]\nR=0\nG=0\nB=255\n");
         s.Script.RaiseKeyDown(Keys.T);
         Assert.StartsWith("~g~Star Wars Blasters ON", World.Drawn.Find(d => d.Kind == "ticker").Name);
         Session.Fire(s.Player, new Vector3(0f, 40f, 1f));

@@ -10,6 +10,7 @@ using GTA.Math;
 internal sealed class Session
 {
     internal static readonly string Dir = Path.GetDirectoryName(typeof(StarWarsBlasters).Assembly.Location);
+    internal static readonly string IniPath = Path.Combine(Dir, "StarWarsBlasters.ini");
     internal static readonly string LogPath = Path.Combine(Dir, "StarWarsBlasters_discovered.log");
     internal readonly StarWarsBlasters Script;
     internal readonly Ped Player;
@@ -18,9 +19,8 @@ internal sealed class Session
     internal Session(string ini)
     {
         World.Clear();
-        string path = Path.Combine(Dir, "StarWarsBlasters.ini");
-        if (ini == null) File.Delete(path);
-        else File.WriteAllText(path, ini);
+        if (ini == null) File.Delete(IniPath);
+        else File.WriteAllText(IniPath, ini);
         File.Delete(LogPath);
         Script = new StarWarsBlasters();
         Player = Ped(0f, (int)WeaponHash.Pistol);

@@ -1,5 +1,4 @@
 // Stand-in for the script hook's GTA.Math.Vector3: only what the script calls. See README.md.
-using System;
 using System.Globalization;
 
 namespace GTA.Math

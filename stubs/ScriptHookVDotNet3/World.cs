@@ -184,6 +184,7 @@ namespace GTA
 
         public static Ped[] GetNearbyPeds(Ped ped, float radius)
         {
+            // The ped itself is among them; the script skips the player on its own.
             List<Ped> near = new List<Ped>();
             foreach (Entity e in Entities)
             {
