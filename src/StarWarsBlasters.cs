@@ -587,7 +587,7 @@ public class StarWarsBlasters : Script
 
     // A value in the nearer section wins, then the group's, then the
     // built-in default.
-    private static float P(float over, float group, float fallback)
+    private static float FirstSet(float over, float group, float fallback)
     {
         return over >= 0f ? over : (group >= 0f ? group : fallback);
     }
@@ -596,16 +596,16 @@ public class StarWarsBlasters : Script
     {
         Shot s;
         s.Colour = (o != null && o.HasColour) ? o.Colour : (g.HasColour ? g.Colour : Color.FromArgb(255, 255, 45, 25));
-        s.Length = P(o == null ? -1f : o.BoltLength, g.BoltLength, 3f);
-        s.Speed = P(o == null ? -1f : o.BoltSpeed, g.BoltSpeed, 900f);
-        s.Width = P(o == null ? -1f : o.BoltWidth, g.BoltWidth, 0.06f);
-        s.MuzzleRange = P(o == null ? -1f : o.MuzzleLightRange, g.MuzzleLightRange, 4.5f);
-        s.MuzzleIntensity = P(o == null ? -1f : o.MuzzleLightIntensity, g.MuzzleLightIntensity, 9f);
-        s.BoltRange = P(o == null ? -1f : o.BoltLightRange, g.BoltLightRange, 2.2f);
-        s.BoltIntensity = P(o == null ? -1f : o.BoltLightIntensity, g.BoltLightIntensity, 4.5f);
-        s.ImpactRange = P(o == null ? -1f : o.ImpactLightRange, g.ImpactLightRange, 3f);
-        s.ImpactIntensity = P(o == null ? -1f : o.ImpactLightIntensity, g.ImpactLightIntensity, 6f);
-        s.ImpactScale = P(o == null ? -1f : o.ImpactPtfxScale, g.ImpactPtfxScale, _impactScale);
+        s.Length = FirstSet(o == null ? -1f : o.BoltLength, g.BoltLength, 3f);
+        s.Speed = FirstSet(o == null ? -1f : o.BoltSpeed, g.BoltSpeed, 900f);
+        s.Width = FirstSet(o == null ? -1f : o.BoltWidth, g.BoltWidth, 0.06f);
+        s.MuzzleRange = FirstSet(o == null ? -1f : o.MuzzleLightRange, g.MuzzleLightRange, 4.5f);
+        s.MuzzleIntensity = FirstSet(o == null ? -1f : o.MuzzleLightIntensity, g.MuzzleLightIntensity, 9f);
+        s.BoltRange = FirstSet(o == null ? -1f : o.BoltLightRange, g.BoltLightRange, 2.2f);
+        s.BoltIntensity = FirstSet(o == null ? -1f : o.BoltLightIntensity, g.BoltLightIntensity, 4.5f);
+        s.ImpactRange = FirstSet(o == null ? -1f : o.ImpactLightRange, g.ImpactLightRange, 3f);
+        s.ImpactIntensity = FirstSet(o == null ? -1f : o.ImpactLightIntensity, g.ImpactLightIntensity, 6f);
+        s.ImpactScale = FirstSet(o == null ? -1f : o.ImpactPtfxScale, g.ImpactPtfxScale, _impactScale);
 
         int pe = (o != null && o.ImpactPtfxEnabled >= 0) ? o.ImpactPtfxEnabled : (g.ImpactPtfxEnabled >= 0 ? g.ImpactPtfxEnabled : 1);
         // The [General] ImpactPtfxEnabled switch turns particles off for every group and override.
