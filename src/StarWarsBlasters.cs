@@ -135,7 +135,7 @@ public class StarWarsBlasters : Script
     {
         public Vector3 Start, End, Dir;
         public float Travelled, Total;
-        public Shot S;
+        public Shot Shot;
         public bool ImpactDone;
     }
 
@@ -563,7 +563,7 @@ public class StarWarsBlasters : Script
             s.Speed = total / minFlight;
         }
 
-        _bolts.Add(new Bolt { Start = from, End = to, Dir = (to - from).Normalized, Total = total, S = s });
+        _bolts.Add(new Bolt { Start = from, End = to, Dir = (to - from).Normalized, Total = total, Shot = s });
         AddFlash(from, s.Colour, s.MuzzleRange, s.MuzzleIntensity);
 
         if (!string.IsNullOrEmpty(s.SoundName))
@@ -777,7 +777,7 @@ public class StarWarsBlasters : Script
         for (int i = _bolts.Count - 1; i >= 0; i--)
         {
             Bolt b = _bolts[i];
-            b.Travelled += b.S.Speed * dt;
+            b.Travelled += b.Shot.Speed * dt;
 
             bool arrived = b.Travelled >= b.Total;
             // Once the bolt has arrived, the head is held at the impact point rather than
@@ -785,13 +785,13 @@ public class StarWarsBlasters : Script
             float head = arrived ? b.Total : b.Travelled;
             // Example: 1 m into a 3 m bolt, head = 1 and tail is clamped to 0. The bolt grows out
             // of the muzzle instead of starting behind it.
-            float tail = Math.Max(0f, head - b.S.Length);
+            float tail = Math.Max(0f, head - b.Shot.Length);
 
             Vector3 from = b.Start + b.Dir * head;
             Vector3 trail = b.Start + b.Dir * tail;
 
-            DrawThickLine(trail, from, b.S.Colour, b.S.Width);
-            World.DrawLightWithRange(from, b.S.Colour, b.S.BoltRange, b.S.BoltIntensity);
+            DrawThickLine(trail, from, b.Shot.Colour, b.Shot.Width);
+            World.DrawLightWithRange(from, b.Shot.Colour, b.Shot.BoltRange, b.Shot.BoltIntensity);
 
             if (arrived)
             {
@@ -828,17 +828,17 @@ public class StarWarsBlasters : Script
 
     private void SpawnImpact(Bolt b)
     {
-        AddFlash(b.End, b.S.Colour, b.S.ImpactRange, b.S.ImpactIntensity);
+        AddFlash(b.End, b.Shot.Colour, b.Shot.ImpactRange, b.Shot.ImpactIntensity);
 
-        if (!b.S.ImpactPtfx) return;
+        if (!b.Shot.ImpactPtfx) return;
         // Particles need the asset to be loaded. The coloured impact light above is still added
         // regardless.
         if (!_assetRequested) return; // asset not loaded yet
 
         Function.Call(Hash.USE_PARTICLE_FX_ASSET, _impactAsset);
-        Function.Call(Hash.SET_PARTICLE_FX_NON_LOOPED_COLOUR, b.S.Colour.R / 255f, b.S.Colour.G / 255f, b.S.Colour.B / 255f);
+        Function.Call(Hash.SET_PARTICLE_FX_NON_LOOPED_COLOUR, b.Shot.Colour.R / 255f, b.Shot.Colour.G / 255f, b.Shot.Colour.B / 255f);
         Function.Call(Hash.SET_PARTICLE_FX_NON_LOOPED_ALPHA, 1f);
         Function.Call(Hash.START_PARTICLE_FX_NON_LOOPED_AT_COORD, _impactPtfx,
-            b.End.X, b.End.Y, b.End.Z, 0f, 0f, 0f, b.S.ImpactScale, false, false, false);
+            b.End.X, b.End.Y, b.End.Z, 0f, 0f, 0f, b.Shot.ImpactScale, false, false, false);
     }
 }
