@@ -85,7 +85,7 @@ public class StarWarsBlasters : Script
     private string _impactPtfx = "bul_gen";
     private float _impactScale = 0.6f;
     private bool _impactPtfxGlobal = true;
-    private bool _assetRequested;
+    private bool _assetLoaded;
     private string[] _muzzleBones;
     private Keys _toggleKey = Keys.I;
     private Keys _identifyKey = Keys.O;
@@ -199,7 +199,7 @@ public class StarWarsBlasters : Script
         _impactScale = s.GetValue<float>("General", "ImpactPtfxScale", 0.6f);
         _impactPtfxGlobal = s.GetValue<bool>("General", "ImpactPtfxEnabled", true);
         // Cleared so the asset named by the reloaded file is requested again on the next tick.
-        _assetRequested = false;
+        _assetLoaded = false;
         _toggleKey = ParseKey(s.GetValue<string>("General", "ToggleKey", "I"), Keys.I);
         _identifyKey = ParseKey(s.GetValue<string>("General", "IdentifyKey", "O"), Keys.O);
         _muzzleBones = SplitList(s.GetValue<string>("General", "VehicleMuzzleBones", string.Join(",", DefaultBones())));
@@ -474,10 +474,10 @@ public class StarWarsBlasters : Script
     {
         // The request is sent every tick until the asset reports it is loaded. Until then, impacts
         // get a light but no particles.
-        if (_assetRequested) return;
+        if (_assetLoaded) return;
         Function.Call(Hash.REQUEST_NAMED_PTFX_ASSET, _impactAsset);
         if (Function.Call<bool>(Hash.HAS_NAMED_PTFX_ASSET_LOADED, _impactAsset))
-            _assetRequested = true;
+            _assetLoaded = true;
     }
 
     // --------------------------------------------------------- fire detection
@@ -833,7 +833,7 @@ public class StarWarsBlasters : Script
         if (!b.Shot.ImpactPtfx) return;
         // Particles need the asset to be loaded. The coloured impact light above is still added
         // regardless.
-        if (!_assetRequested) return; // asset not loaded yet
+        if (!_assetLoaded) return; // asset not loaded yet
 
         Function.Call(Hash.USE_PARTICLE_FX_ASSET, _impactAsset);
         Function.Call(Hash.SET_PARTICLE_FX_NON_LOOPED_COLOUR, b.Shot.Colour.R / 255f, b.Shot.Colour.G / 255f, b.Shot.Colour.B / 255f);
