@@ -655,8 +655,8 @@ public class StarWarsBlasters : Script
     private static string WeaponGroupFor(uint wHash)
     {
         if (wHash == 0u) return null;
-        uint g = (uint)Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, wHash);
-        string name = ((WeaponGroup)(int)g).ToString();
+        int g = Function.Call<int>(Hash.GET_WEAPONTYPE_GROUP, wHash);
+        string name = ((WeaponGroup)g).ToString();
         // Melee, thrown and similar groups return null, which makes TryFire ignore the shot.
         if (Excluded.Contains(name)) return null;
 
