@@ -787,11 +787,11 @@ public class StarWarsBlasters : Script
             // of the muzzle instead of starting behind it.
             float tail = Math.Max(0f, head - b.Shot.Length);
 
-            Vector3 from = b.Start + b.Dir * head;
-            Vector3 trail = b.Start + b.Dir * tail;
+            Vector3 headPos = b.Start + b.Dir * head;
+            Vector3 tailPos = b.Start + b.Dir * tail;
 
-            DrawThickLine(trail, from, b.Shot.Colour, b.Shot.Width);
-            World.DrawLightWithRange(from, b.Shot.Colour, b.Shot.BoltRange, b.Shot.BoltIntensity);
+            DrawThickLine(tailPos, headPos, b.Shot.Colour, b.Shot.Width);
+            World.DrawLightWithRange(headPos, b.Shot.Colour, b.Shot.BoltRange, b.Shot.BoltIntensity);
 
             if (arrived)
             {
